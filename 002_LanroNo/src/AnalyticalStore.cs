@@ -474,6 +474,7 @@ public sealed class AnalyticalStore : IDisposable
             {
                 using var command = connection.CreateCommand();
                 command.CommandText = sql;
+                _running = command;
                 using var reader = command.ExecuteReader();
 
                 var columns = new string[reader.FieldCount];
@@ -506,6 +507,10 @@ public sealed class AnalyticalStore : IDisposable
             catch (Exception ex) when (prepared.Count > 0)
             {
                 throw StorageAware(ex, sql, prepared);
+            }
+            finally
+            {
+                _running = null;
             }
         }
     }

@@ -28,6 +28,9 @@ public class App : Application
     /// </summary>
     public static SmokeOptions Smoke { get; private set; } = new();
 
+    [STAThread]
+    public static void Main() => new App().Run();
+
     SingleInstanceGate? _instanceGate;
     TrayHost? _tray;
     AgentScheduler? _scheduler;

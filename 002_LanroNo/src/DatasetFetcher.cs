@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using Telvirel.Bridges;
+using WelteTia;
 
 namespace LanroNo;
 

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         // stops the close.
         try { WebView.CoreWebView2?.PostWebMessageAsString("{\"type\":\"host-closing\"}"); }
         catch { }
-        try { _bridge?.Dispose(); } catch { }
+        try { (_bridge as System.IDisposable)?.Dispose(); } catch { }
         // A close forced through PrepareRealClose does not call Shutdown here, so whoever forced
         // it decides how the application ends; an ordinary close ends the whole application.
         if (!_forceRealClose) System.Windows.Application.Current?.Shutdown();

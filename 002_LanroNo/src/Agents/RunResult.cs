@@ -7,7 +7,7 @@ namespace LanroNo.Agents
 	public sealed record RunResult(
 		string Outcome,
 		string Summary,
-		bool NeededHuman,
+		bool NeededHuman = false,
 		string? SignalsJson = null,
 		string? ConversationId = null);
 }
