@@ -43,22 +43,32 @@ public sealed class SingleInstanceGate : IDisposable
     public void ListenForActivation(Action onActivation)
     {
         var stop = _stop.Token;
+        // Listening before this returns, so a launch right after this one's start is heard.
+        var server = Listen();
         _ = Task.Run(async () =>
         {
-            while (!stop.IsCancellationRequested)
+            try
             {
-                try
+                while (true)
                 {
-                    await using var server = new NamedPipeServerStream(_pipeName, PipeDirection.In, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    await server.WaitForConnectionAsync(stop);
-                    onActivation();
+                    var signalled = true;
+                    try { await server.WaitForConnectionAsync(stop); }
+                    catch (IOException) { signalled = false; /* a caller that left at once */ }
+                    // The next instance listens before this one closes, so a launch that follows
+                    // at once is not lost.
+                    var next = Listen();
+                    await server.DisposeAsync();
+                    server = next;
+                    if (signalled) onActivation();
                 }
-                catch (OperationCanceledException) { return; }
-                catch (IOException) { /* a caller that left at once; listen again */ }
             }
+            catch (OperationCanceledException) { }
+            finally { await server.DisposeAsync(); }
         });
     }
+
+    private NamedPipeServerStream Listen() => new(_pipeName, PipeDirection.In,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     /// <summary>Stops listening and releases the mutex, so a new launch becomes the primary.</summary>
     public void Dispose()
