@@ -18,6 +18,12 @@ public class FileBridgeTests
         Assert.Equal(Encoding.UTF8.GetBytes("héllo\nworld"), File.ReadAllBytes(text)); // no BOM
         Assert.Equal("héllo\nworld", _host.ReadFile(text, "utf-8"));
 
+        var legacy = Path.Combine(_dir, "legacy.csv");
+        _host.WriteFile(legacy, "café", "windows-1252");
+        Assert.Equal([0x63, 0x61, 0x66, 0xE9], File.ReadAllBytes(legacy));
+        Assert.Equal("café", _host.ReadFile(legacy, "windows-1252"));
+        File.Delete(legacy);
+
         var bytes = Path.Combine(_dir, "b.bin");
         _host.WriteFile(bytes, Convert.ToBase64String([0, 1, 2, 3, 4, 5]), "base64");
         Assert.Equal("AAECAwQF", _host.ReadFile(bytes, "base64"));

@@ -118,22 +118,28 @@ public class ProgramTests
         }
     }
 
-    static async Task<JsonElement> CheckFeed(string feed)
+    static async Task<JsonElement> CheckFeed(string feed, string? updatesDir = null)
     {
         using var server = new LoopbackServer(_ => (200, feed));
-        using var service = new UpdateService(server.Url + "/latest.json", Bridge.TempDir(), "/opt/app/LanroNo", "1.2.0", _ => { });
+        using var service = new UpdateService(server.Url + "/latest.json", updatesDir ?? Bridge.TempDir(), "/opt/app/LanroNo", "1.2.0", _ => { });
         await service.CheckAsync();
         return Bridge.Json(service.StatusJson());
     }
 
     [Fact]
-    public async Task An_update_check_is_idle_when_the_feed_is_not_newer_and_an_error_when_it_is_bad()
+    public async Task An_update_check_downloads_only_a_newer_version_and_reports_a_bad_feed()
     {
         var sha = new string('a', 64);
         var same = await CheckFeed($"{{\"version\":\"1.2.0\",\"url\":\"https://downloads.example/app-1.2.0.msi\",\"size\":10,\"sha256\":\"{sha}\"}}");
         Assert.Equal("idle", same.GetProperty("phase").GetString());
         Assert.Equal("1.2.0", same.GetProperty("current").GetString());
         Assert.NotEqual(JsonValueKind.Null, same.GetProperty("checkedAt").ValueKind);
+
+        // A newer version is downloaded into a folder of its own; here nothing answers there.
+        var updates = Bridge.TempDir();
+        var newer = await CheckFeed($"{{\"version\":\"1.3.0-rc.1\",\"url\":\"https://127.0.0.1:{LoopbackServer.ClosedPort()}/app-1.3.0.msi\",\"size\":10,\"sha256\":\"{sha}\"}}", updates);
+        Assert.Equal("error", newer.GetProperty("phase").GetString());
+        Assert.True(Directory.Exists(Path.Combine(updates, "1.3.0-rc.1")));
 
         foreach (var (feed, why) in new[]
         {

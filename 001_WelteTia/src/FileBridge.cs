@@ -14,6 +14,9 @@ public sealed class FileBridge
     private readonly Func<IntPtr> _hwnd;
     private string[] _lastDropped = [];
 
+    // Windows code pages such as windows-1252 are named as encodings as well as UTF-16 and ASCII.
+    static FileBridge() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     /// <summary>
     /// A bridge made with no page (a null core) simply gets no drops. The window handle is read
     /// only when a dialog opens, because it may not exist yet while the host is being built.
