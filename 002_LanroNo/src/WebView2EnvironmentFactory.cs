@@ -47,7 +47,12 @@ internal static class WebView2EnvironmentFactory
             _folder = userDataFolder;
             // The task is stored as returned, so a creation failure stays cached and every later
             // caller receives the same faulted task.
-            _instance = CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder);
+            // The flags keep a page rendering and its timers running while its window is covered or
+            // off-screen, as a run page's window always is.
+            var options = new CoreWebView2EnvironmentOptions(additionalBrowserArguments:
+                "--disable-features=CalculateNativeWinOcclusion --disable-backgrounding-occluded-windows " +
+                "--disable-renderer-backgrounding --disable-background-timer-throttling");
+            _instance = CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
             return _instance;
         }
     }

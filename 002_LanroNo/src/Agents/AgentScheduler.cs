@@ -383,21 +383,24 @@ public sealed class AgentScheduler : IStandingAgentsControl
                 // the same span on every poll.
                 _lastCheckedUtc[key] = now;
                 IEnumerable<DateTime> occurrences;
+                bool due;
                 try
                 {
                     // The window is open at its start and closed at its end, so a mark that fell
                     // exactly on the previous check time was already counted by that check and is
                     // not counted twice.
                     occurrences = trigger.Expression.GetOccurrences(since, now, TimeZoneInfo.Local, fromInclusive: false, toInclusive: true);
+                    // GetOccurrences is lazy; Any() only looks for the first occurrence, so however
+                    // many marks fell inside the window, the trigger is enqueued at most once. The
+                    // evaluation happens here, so a window that runs backwards is caught and logged.
+                    due = occurrences.Any();
                 }
                 catch (Exception ex)
                 {
                     _log($"[scheduler] cron evaluation failed for {key} ('{trigger.Cron}'): {ex.Message}");
                     continue;
                 }
-                // GetOccurrences is lazy; Any() only looks for the first occurrence, so however
-                // many marks fell inside the window, the trigger is enqueued at most once.
-                if (!occurrences.Any())
+                if (!due)
                     continue;
                 Enqueue(entry, "cron", trigger.TriggerId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             }

@@ -47,6 +47,10 @@ internal sealed class RunPage : IDisposable
             ShowInTaskbar = false,
             ShowActivated = false
         };
+        // WPF makes the first window it creates the application's main window; a run page's
+        // window never keeps that role, so the real main window takes it when it is made.
+        if (Application.Current?.MainWindow == _window)
+            Application.Current.MainWindow = null;
         _window.Show();
     }
 
