@@ -382,14 +382,13 @@ public sealed class AgentScheduler : IStandingAgentsControl
                 // expression that throws still moves its window forward and is not retried over
                 // the same span on every poll.
                 _lastCheckedUtc[key] = now;
-                IEnumerable<DateTime> occurrences;
                 bool due;
                 try
                 {
                     // The window is open at its start and closed at its end, so a mark that fell
                     // exactly on the previous check time was already counted by that check and is
                     // not counted twice.
-                    occurrences = trigger.Expression.GetOccurrences(since, now, TimeZoneInfo.Local, fromInclusive: false, toInclusive: true);
+                    var occurrences = trigger.Expression.GetOccurrences(since, now, TimeZoneInfo.Local, fromInclusive: false, toInclusive: true);
                     // GetOccurrences is lazy; Any() only looks for the first occurrence, so however
                     // many marks fell inside the window, the trigger is enqueued at most once. The
                     // evaluation happens here, so a window that runs backwards is caught and logged.
