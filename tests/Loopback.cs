@@ -9,10 +9,31 @@ namespace LanroNo.Tests;
 sealed class LoopbackServer : IDisposable
 {
     readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    readonly CancellationTokenSource _stop = new();
 
     public string Url { get; }
 
-    public LoopbackServer(Func<LoopbackHttpRequest, (int Status, string? Body)> handle)
+    public LoopbackServer(Func<LoopbackHttpRequest, (int Status, string? Body)> handle) : this(async (stream, _) =>
+    {
+        var request = await new LoopbackHttpReader(stream).ReadRequestAsync();
+        if (request == null) return;
+        var (status, body) = handle(request);
+        await LoopbackHttp.WriteResponseAsync(stream, status, body, close: true);
+    })
+    {
+    }
+
+    /// <summary>Writes the test's raw response to every request and keeps the connection open until disposed.</summary>
+    public LoopbackServer(string rawResponse) : this(async (stream, stop) =>
+    {
+        await new LoopbackHttpReader(stream).ReadRequestAsync();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(rawResponse));
+        try { await Task.Delay(Timeout.Infinite, stop); } catch { }
+    })
+    {
+    }
+
+    LoopbackServer(Func<NetworkStream, CancellationToken, Task> answer)
     {
         _listener.Start();
         Url = $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}";
@@ -25,14 +46,7 @@ sealed class LoopbackServer : IDisposable
                 catch { return; }
                 _ = Task.Run(async () =>
                 {
-                    using (client)
-                    {
-                        var stream = client.GetStream();
-                        var request = await new LoopbackHttpReader(stream).ReadRequestAsync();
-                        if (request == null) return;
-                        var (status, body) = handle(request);
-                        await LoopbackHttp.WriteResponseAsync(stream, status, body, close: true);
-                    }
+                    using (client) await answer(client.GetStream(), _stop.Token);
                 });
             }
         });
@@ -48,7 +62,11 @@ sealed class LoopbackServer : IDisposable
         return port;
     }
 
-    public void Dispose() => _listener.Stop();
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _listener.Stop();
+    }
 }
 
 /// <summary>An SMTP server on a free loopback port that takes one message and keeps its DATA.</summary>

@@ -32,6 +32,15 @@ public class NetworkBridgeTests
     }
 
     [Fact]
+    public async Task A_declared_length_over_the_limit_is_refused_before_the_body_arrives()
+    {
+        using var server = new LoopbackServer("HTTP/1.1 200 OK\r\nContent-Length: 200000000\r\n\r\nfirst bytes");
+        var response = Json(await _host.HttpRequest(server.Url, "{\"timeoutMs\":10000}"));
+        Assert.Equal(0, response.GetProperty("status").GetInt32());
+        Assert.Contains("above the 171MB single-response limit", response.GetProperty("body").GetString());
+    }
+
+    [Fact]
     public async Task A_streamed_response_is_drained_by_polling_until_done()
     {
         var text = string.Concat(Enumerable.Repeat("line of streamed text\n", 2000));
@@ -51,6 +60,33 @@ public class NetworkBridgeTests
         Assert.Null(poll.GetProperty("error").GetString());
         Assert.Equal(text, received.ToString());
         Assert.Contains("already-finished", _host.HttpPollStream(token));
+    }
+
+    [Fact]
+    public async Task A_stalled_stream_is_aborted_mid_body_by_cancel()
+    {
+        using var server = new LoopbackServer("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n");
+        var token = _host.HttpStartStream(server.Url, "{\"timeoutMs\":60000}");
+        var received = new StringBuilder();
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (received.ToString() != "hello" && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+            received.Append(Json(_host.HttpPollStream(token)).GetProperty("chunk").GetString());
+        }
+        Assert.Equal("hello", received.ToString());
+
+        _host.HttpCancelStream(token);
+        deadline = DateTime.UtcNow.AddSeconds(10);
+        System.Text.Json.JsonElement poll;
+        do
+        {
+            await Task.Delay(20);
+            poll = Json(_host.HttpPollStream(token));
+        } while (!poll.GetProperty("done").GetBoolean() && DateTime.UtcNow < deadline);
+        Assert.True(poll.GetProperty("done").GetBoolean());
+        Assert.Equal(200, poll.GetProperty("status").GetInt32());
+        Assert.Contains("Canceled", poll.GetProperty("error").GetString());
     }
 
     [Fact]

@@ -72,6 +72,9 @@ public sealed class AgentCliBridge
         // Declared outside the try so the catch can unregister and dispose a session that was
         // registered before a later step threw.
         AgentCliSession? session = null;
+        // Likewise the session folder, which is removed by hand if the request fails before a
+        // session owns it.
+        string? dir = null;
         try
         {
             // A literal "null" body deserializes to null, which is turned into an exception so it
@@ -91,7 +94,7 @@ public sealed class AgentCliBridge
             var token = NewToken();
             // Each session gets its own folder under Temp, unlike the shared working folder, so
             // nothing that must outlive the session should be written here.
-            var dir = Path.Combine(Path.GetTempPath(), "Telvirel", "agent-cli", token);
+            dir = Path.Combine(Path.GetTempPath(), "Telvirel", "agent-cli", token);
             Directory.CreateDirectory(dir);
 
             var mcpUrl = McpLoopbackServer.Instance.UrlFor(token);
@@ -182,6 +185,10 @@ public sealed class AgentCliBridge
             {
                 _mine.TryRemove(session.Id, out _);
                 session.Dispose();
+            }
+            else if (session is null && dir is not null)
+            {
+                try { Directory.Delete(dir, true); } catch { }
             }
             return JsonSerializer.Serialize(new { error = $"{ex.GetType().Name}: {ex.Message}" });
         }

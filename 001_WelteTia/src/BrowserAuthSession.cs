@@ -250,8 +250,9 @@ namespace WelteTia
         /// </summary>
         private string CallbackPage()
         {
-            // The product name is HTML-encoded because it goes into the title and the script text.
-            // Braces in the template are doubled for the interpolated string.
+            // The product name is HTML-encoded because it goes into the title. The script reads it
+            // back as document.title, which the browser has decoded, so the headings show the name
+            // as given. Braces in the template are doubled for the interpolated string.
             var brand = System.Net.WebUtility.HtmlEncode(_productName);
             return $@"<!DOCTYPE html>
 <html><head><meta charset=""utf-8""><title>{brand}</title>
@@ -266,8 +267,8 @@ namespace WelteTia
 <script>
   const raw = location.hash.slice(1) || location.search.slice(1);
   fetch('{CallbackPath}/complete', {{ method: 'POST', body: raw, credentials: 'omit' }})
-    .then(() => {{ document.getElementById('h').textContent = 'You are signed in to {brand}.'; document.getElementById('p').textContent = 'You can close this tab and return to the app.'; }})
-    .catch(() => {{ document.getElementById('h').textContent = 'Could not reach {brand}.'; document.getElementById('p').textContent = 'Return to the app and try signing in again.'; }});
+    .then(() => {{ document.getElementById('h').textContent = 'You are signed in to ' + document.title + '.'; document.getElementById('p').textContent = 'You can close this tab and return to the app.'; }})
+    .catch(() => {{ document.getElementById('h').textContent = 'Could not reach ' + document.title + '.'; document.getElementById('p').textContent = 'Return to the app and try signing in again.'; }});
   try {{ history.replaceState(null, '', location.pathname); }} catch (_) {{}}
 </script></body></html>";
         }

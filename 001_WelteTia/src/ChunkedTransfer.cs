@@ -104,14 +104,16 @@ namespace WelteTia
                     using (var doc = JsonDocument.Parse(json))
                     {
                         var root = doc.RootElement;
-                        if (root.TryGetProperty("__chunked", out var chkProp) && chkProp.GetBoolean())
+                        if (root.TryGetProperty("__chunked", out var chkProp) && chkProp.ValueKind == JsonValueKind.True)
                         {
                             if (root.TryGetProperty("transferId", out var tidProp))
                                 return Reassemble(tidProp.GetString());
                         }
                     }
                 }
-                catch { /* not chunked JSON, return as-is */ }
+                // Only a parse failure means it is not chunked JSON; a failed reassembly of a real
+                // wrapper goes to the caller rather than passing the wrapper off as the content.
+                catch (JsonException) { /* not chunked JSON, return as-is */ }
             }
             return json ?? "";
         }

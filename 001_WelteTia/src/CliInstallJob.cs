@@ -73,8 +73,8 @@ internal sealed class CliInstallJob : IDisposable
         _timeout = new Timer(_ =>
         {
             // The kill raises Exited, which records the exit code, so a timed-out install finishes
-            // as a failure.
-            try { if (!proc.HasExited) proc.Kill(); } catch { }
+            // as a failure. An install that has already finished is left as it ended.
+            try { if (proc.HasExited) return; proc.Kill(); } catch { }
             Add("Stopped: the install took longer than 15 minutes.");
         }, null, MaxDuration, Timeout.InfiniteTimeSpan);
     }

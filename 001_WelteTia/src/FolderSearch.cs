@@ -78,8 +78,9 @@ public static class FolderSearch
         // base is its directory -- using the file itself as the base
         // would produce nonsense like `file.json\file.json`.
         var isFile = File.Exists(root);
-        // GetDirectoryName returns null for a drive root, so the root itself becomes the base.
-        var baseDir = isFile ? (Path.GetDirectoryName(root) ?? root) : root;
+        // GetDirectoryName returns null for a drive root and "" for a bare file name, so the root
+        // itself becomes the base.
+        var baseDir = isFile ? (Path.GetDirectoryName(root) is { Length: > 0 } dir ? dir : root) : root;
         foreach (var file in isFile ? new[] { root } : Walk(root, 0))
         {
             // truncated can be set inside the line loop (match cap or regex timeout), and this

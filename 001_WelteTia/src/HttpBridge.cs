@@ -36,8 +36,9 @@ public class HttpBridge
         System.Net.ServicePointManager.SecurityProtocol =
             SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
-        // The effective limit is the shorter of this and timeoutMs. A timeoutMs above 180000 is
-        // still cut off at 180 s.
+        // Until the response headers arrive the effective limit is the shorter of this and
+        // timeoutMs, so a timeoutMs above 180000 is still cut off at 180 s there. The body read
+        // is bounded by timeoutMs.
         _client = new HttpClient
         {
             // Per-request cancellation comes from the CancellationTokenSource
@@ -214,11 +215,12 @@ public class HttpBridge
 
         // Single shared handler: connection pools are reused across POSTs
         // instead of being torn down per call.
+        // Headers only: the body is read below, once its declared length has passed the check.
         using var response = await _client.SendAsync(request,
-            HttpCompletionOption.ResponseContentRead, cts.Token);
+            HttpCompletionOption.ResponseHeadersRead, cts.Token);
 
         // Refuse oversized bodies by declared Content-Length before the
-        // envelope is built. The post-read check below is the fallback
+        // body is read or the envelope is built. The post-read check below is the fallback
         // for responses that declare no length (chunked).
         var declaredLength = response.Content.Headers.ContentLength;
         // A missing Content-Length is null, and null > n is false, so chunked responses fall
@@ -263,7 +265,7 @@ public class HttpBridge
         // Raw bytes, not string: the caller re-emits exactly what the web
         // app would have received, and any text re-encoding would change
         // the bytes.
-        var bodyBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+        var bodyBytes = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
 
         // Fallback for responses that declared no Content-Length (chunked).
         if (bodyBytes.Length > MaxResponseBytes)

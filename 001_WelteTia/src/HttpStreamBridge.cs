@@ -168,13 +168,15 @@ public sealed class HttpStreamBridge
 
             // Decoded body chars go straight into the pending buffer; each
             // Poll drains what has arrived since the previous one.
-            using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
             // The body is always decoded as UTF-8 (a BOM can override this). The reader carries a
             // multi-byte sequence split across reads into the next read.
             using var reader = new StreamReader(stream, Encoding.UTF8);
             var buf = new char[8192];
             int read;
-            while ((read = await reader.ReadAsync(buf, 0, buf.Length).ConfigureAwait(false)) > 0)
+            // The token reaches every body read, so Cancel or the timeout aborts the stream
+            // mid-transfer.
+            while ((read = await reader.ReadAsync(buf.AsMemory(), cts.Token).ConfigureAwait(false)) > 0)
             {
                 lock (state.Gate) state.Pending.Append(buf, 0, read);
             }

@@ -71,7 +71,9 @@ namespace WelteTia
                         return null;
                     // Chunk size is hex, with any ";ext" part discarded, so "1a;x=y" gives 26. A
                     // non-hex size throws FormatException to the caller.
-                    var n = Convert.ToInt32(size.Split(';')[0].Trim(), 16);
+                    // Read as 64-bit, so eight hex digits with the high bit set stay positive and
+                    // meet the size cap below.
+                    var n = Convert.ToInt64(size.Split(';')[0].Trim(), 16);
                     if (n == 0)
                     {
                         await ReadLineAsync().ConfigureAwait(false); // trailing CRLF (trailers unsupported)
@@ -85,7 +87,7 @@ namespace WelteTia
                         req.BodyTooLarge = true;
                         return req;
                     }
-                    var chunk = await ReadBytesAsync(n).ConfigureAwait(false);
+                    var chunk = await ReadBytesAsync((int)n).ConfigureAwait(false);
                     if (chunk == null)
                         return null;
                     bodyBuf.Write(chunk, 0, chunk.Length);

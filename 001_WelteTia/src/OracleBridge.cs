@@ -139,7 +139,7 @@ namespace WelteTia
         private static void TryWithTimeout(Action action, int timeoutMs = 2000)
         {
             // The task isn't cancelled on timeout. It may keep running and later add to the shared
-            // candidate list while the caller moves on.
+            // candidate list while the caller moves on, so the list is only touched under its lock.
             var task = Task.Run(() => { try { action(); } catch { /* best-effort scan */ } });
             // The result is ignored, so a timed-out step is simply treated as done.
             task.Wait(timeoutMs);
@@ -212,8 +212,10 @@ namespace WelteTia
                     var dirFile = Path.Combine(dir, "tnsnames.ora");
                     // Paths are compared case-insensitively because Windows paths are, so the same
                     // file found by two routes is parsed once.
-                    if (File.Exists(dirFile) && !candidateFiles.Contains(dirFile, StringComparer.OrdinalIgnoreCase))
-                        candidateFiles.Add(dirFile);
+                    if (File.Exists(dirFile))
+                        lock (candidateFiles)
+                            if (!candidateFiles.Contains(dirFile, StringComparer.OrdinalIgnoreCase))
+                                candidateFiles.Add(dirFile);
                 }, 2000);
             }
 
@@ -239,8 +241,9 @@ namespace WelteTia
                         return;
                     foreach (var file in EnumerateFilesSkippingReparsePoints(root, "tnsnames.ora"))
                     {
-                        if (!candidateFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
-                            candidateFiles.Add(file);
+                        lock (candidateFiles)
+                            if (!candidateFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
+                                candidateFiles.Add(file);
                     }
                 }, 3000);
             }
@@ -268,8 +271,11 @@ namespace WelteTia
             }
 
             var entries = new List<object>();
-            // Parsing is outside the timeouts, so a large file can't be cut off partway.
-            foreach (var file in candidateFiles)
+            // Parsing is outside the timeouts, so a large file can't be cut off partway. It reads a
+            // copy, because a timed-out walk may still be adding to the list.
+            string[] files;
+            lock (candidateFiles) files = candidateFiles.ToArray();
+            foreach (var file in files)
             {
                 try
                 {
