@@ -101,6 +101,22 @@ public class AnalyticsTests
     }
 
     [Fact]
+    public async Task A_workspace_that_fails_to_open_leaves_the_previous_one_usable()
+    {
+        var other = TempDir();
+        var storeDir = Path.GetDirectoryName(Ok(_host.AnalyticsListTables(other)).GetProperty("database").GetString())!;
+        Ok(await _host.AnalyticsIngest(_workspace, "people", "[{\"name\":\"ann\"}]", "replace", "test"));
+
+        // A folder where the store's workspace note goes makes opening the other workspace fail.
+        File.Delete(Path.Combine(storeDir, "workspace.txt"));
+        Directory.CreateDirectory(Path.Combine(storeDir, "workspace.txt"));
+        Assert.Throws<System.Runtime.InteropServices.COMException>(() => _host.AnalyticsListTables(other));
+
+        var rows = Ok(await _host.AnalyticsQuery(_workspace, "SELECT name FROM people", "")).GetProperty("rows");
+        Assert.Equal("ann", rows[0][0].GetString());
+    }
+
+    [Fact]
     public async Task A_running_query_is_cancelled()
     {
         Assert.Equal("false", _host.AnalyticsCancel());

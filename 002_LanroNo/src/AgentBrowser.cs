@@ -395,6 +395,9 @@ public sealed class AgentBrowser : IDisposable
         _host = null;
         _tucked = false;
         _agentUrl = null;
+        // The mapping and the filter belonged to the closed browser; the next one sets its own.
+        _servedFolder = null;
+        _resourceFilterAdded = false;
         _downloads.Clear();
         _disposing = false;
         ClearNetwork();

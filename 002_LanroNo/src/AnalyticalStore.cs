@@ -672,6 +672,9 @@ public sealed class AnalyticalStore : IDisposable
                     using var reader = command.ExecuteReader();
                     string? openPath = null;
                     StreamWriter? writer = null;
+                    // Files already opened by this export. On a case-insensitive file system two
+                    // path values differing only in case are one file, which is then appended to.
+                    var opened = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     long bytes = 0, lines = 0;
 
                     void CloseCurrent()
@@ -704,7 +707,7 @@ public sealed class AnalyticalStore : IDisposable
                                 string? directory = Path.GetDirectoryName(filePath);
                                 if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
                                 // No BOM.
-                                writer = new StreamWriter(filePath, append: false, new UTF8Encoding(false));
+                                writer = new StreamWriter(filePath, append: !opened.Add(filePath), new UTF8Encoding(false));
                                 openPath = pathValue;
                             }
 
@@ -760,7 +763,8 @@ public sealed class AnalyticalStore : IDisposable
         // The trailing separator keeps the prefix check below from accepting a sibling folder
         // whose name starts with the root's.
         string rootPrefix = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        // Ordinal: "Primary" and "primary" are two distinct files.
+        // Ordinal: "Primary" and "primary" are two distinct values. Where the file system does not
+        // tell them apart, ExportFiles appends the second to the first's file.
         var targets = new Dictionary<string, string>(StringComparer.Ordinal);
 
         using (var command = connection.CreateCommand())
@@ -883,11 +887,17 @@ public sealed class AnalyticalStore : IDisposable
         // A different (or first) workspace gets its own database file. The previous connection
         // and the extensions loaded into it are discarded.
         _connection?.Dispose();
+        // Forgotten at once, so a failed open below never hands the disposed connection back.
+        _connection = null;
+        _openWorkspaceKey = null;
         _loadedExtensions.Clear();
 
         Directory.CreateDirectory(StoreDir(workspacePath));
 
         var connection = new DuckDBConnection($"Data Source={DatabasePath(workspacePath)}");
+        // Held from here, so a step below that throws leaves it for the next Open or Dispose to
+        // dispose; only the key set at the end makes it usable.
+        _connection = connection;
         connection.Open();
 
         // Relative file names in queries resolve against the workspace folder.
@@ -905,7 +915,6 @@ public sealed class AnalyticalStore : IDisposable
         // Records which workspace this database belongs to.
         File.WriteAllText(Path.Combine(StoreDir(workspacePath), "workspace.txt"), workspacePath);
 
-        _connection = connection;
         _openWorkspaceKey = key;
         return connection;
     }

@@ -216,7 +216,7 @@ public sealed class DatasetFetcher
 
             // Only reported when the cap cut off a URL still waiting; a last page that ended
             // naturally keeps its own reason.
-            if (pagesFetched >= maxPages && url is not null) stoppedBecause = $"reached the {maxPages} page limit";
+            if (pagesFetched >= maxPages && url is not null && stoppedBecause == "completed") stoppedBecause = $"reached the {maxPages} page limit";
 
             // Only now does the previous table go.
             _store.Commit(workspacePath, staging, tableName, writeMode, source);

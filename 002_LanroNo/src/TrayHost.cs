@@ -75,6 +75,9 @@ public sealed class TrayHost : IAgentHostUi, IDisposable
     /// </summary>
     private void RebuildMenu()
     {
+        // The old items and their dropdowns are disposed, not only removed, so each open does not
+        // leave their handles behind.
+        foreach (var old in _menu.Items.OfType<ToolStripItem>().ToList()) old.Dispose();
         _menu.Items.Clear();
         _menu.Items.Add("Open Telvirel", null, (_, _) => _app.ShowMainWindow());
         _menu.Items.Add(new ToolStripSeparator());

@@ -57,11 +57,11 @@ internal sealed class ChatChannelConfig
                     c.People[id.Trim()] = name.Trim();
             }
         }
-        // Only non-empty string values are kept. Ids are trimmed before they are added, so " 42"
-        // and "42" count as the same channel.
+        // Only string values with non-blank text are kept. Ids are trimmed before they are added,
+        // so " 42" and "42" count as the same channel.
         if (o["channelIds"] is JsonArray ids)
             foreach (JsonNode? n in ids)
-                if (n is JsonValue v && v.TryGetValue<string>(out string? cid) && cid.Length > 0)
+                if (n is JsonValue v && v.TryGetValue<string>(out string? cid) && !string.IsNullOrWhiteSpace(cid))
                     c.ChannelIds.Add(cid.Trim());
         c.QuietReply = Str(o, "quietReply");
         if (o["voice"] is JsonObject voice)
