@@ -207,9 +207,7 @@ public class BridgeHostCore
         // so large bodies are returned chunked.
         try
         {
-            // 10485760 is 10 × 1024 × 1024, and the same figure is passed to every ReturnChunked
-            // call in this class.
-            return ChunkedTransfer.ReturnChunked(response, 10485760);
+            return ChunkedTransfer.ReturnChunked(response, ChunkedTransfer.DefaultChunkSize);
         }
         catch (Exception error)
         {
@@ -223,8 +221,8 @@ public class BridgeHostCore
     public void HttpCancelStream(string token) => WrapVoid("HttpCancelStream", () => _httpStreamBridge.Cancel(token));
 
     public string GetLastDroppedFilePaths() => Wrap("GetLastDroppedFilePaths", () => _fileBridge.GetLastDroppedFilePaths());
-    public string ReadFile(string filePath, string encoding) => Wrap("ReadFile", () => ChunkedTransfer.ReturnChunked(_fileBridge.ReadFile(filePath, encoding), 10485760));
-    public string ReadFileRange(string filePath, string byteOffset, string byteLength) => Wrap("ReadFileRange", () => ChunkedTransfer.ReturnChunked(_fileBridge.ReadFileRange(filePath, byteOffset, byteLength), 10485760));
+    public string ReadFile(string filePath, string encoding) => Wrap("ReadFile", () => ChunkedTransfer.ReturnChunked(_fileBridge.ReadFile(filePath, encoding), ChunkedTransfer.DefaultChunkSize));
+    public string ReadFileRange(string filePath, string byteOffset, string byteLength) => Wrap("ReadFileRange", () => ChunkedTransfer.ReturnChunked(_fileBridge.ReadFileRange(filePath, byteOffset, byteLength), ChunkedTransfer.DefaultChunkSize));
     public string ReadFileMetadata(string filePath) => Wrap("ReadFileMetadata", () => _fileBridge.ReadFileMetadata(filePath));
     /// <summary>
     /// The content is passed through ResolveIfChunked before the write, so the page may send a
@@ -232,7 +230,7 @@ public class BridgeHostCore
     /// </summary>
     public void WriteFile(string filePath, string content, string encoding) => WrapVoid("WriteFile", () => _fileBridge.WriteFile(filePath, ChunkedTransfer.ResolveIfChunked(content), encoding));
     public void DeleteFile(string filePath) => WrapVoid("DeleteFile", () => _fileBridge.DeleteFile(filePath));
-    public string ListDir(string dirPath) => Wrap("ListDir", () => ChunkedTransfer.ReturnChunked(_fileBridge.ListDir(dirPath), 10485760));
+    public string ListDir(string dirPath) => Wrap("ListDir", () => ChunkedTransfer.ReturnChunked(_fileBridge.ListDir(dirPath), ChunkedTransfer.DefaultChunkSize));
     /// <summary>
     /// bool.ToString gives "True" or "False". Lowering it yields "true" or "false", which the page
     /// can compare as JavaScript literals.
@@ -263,14 +261,14 @@ public class BridgeHostCore
     public string PickFiles(string title) => Wrap("PickFiles", () => _fileBridge.PickFiles(title));
     public void OpenExternal(string pathOrUrl) => WrapVoid("OpenExternal", () => ShellOpen.Open(pathOrUrl));
 
-    public Task<string> SqlExecuteQuery(string authJson, string query, string parametersJson, string commandTimeoutSeconds) => WrapAsync("SqlExecuteQuery", () => ChunkedTransfer.ReturnChunked(_sqlBridge.ExecuteQuery(authJson, query, parametersJson, commandTimeoutSeconds), 10485760));
-    public Task<string> OracleExecuteQuery(string authJson, string query, string parametersJson, string commandTimeoutSeconds) => WrapAsync("OracleExecuteQuery", () => ChunkedTransfer.ReturnChunked(_oracleBridge.ExecuteQuery(authJson, query, parametersJson, commandTimeoutSeconds), 10485760));
+    public Task<string> SqlExecuteQuery(string authJson, string query, string parametersJson, string commandTimeoutSeconds) => WrapAsync("SqlExecuteQuery", () => ChunkedTransfer.ReturnChunked(_sqlBridge.ExecuteQuery(authJson, query, parametersJson, commandTimeoutSeconds), ChunkedTransfer.DefaultChunkSize));
+    public Task<string> OracleExecuteQuery(string authJson, string query, string parametersJson, string commandTimeoutSeconds) => WrapAsync("OracleExecuteQuery", () => ChunkedTransfer.ReturnChunked(_oracleBridge.ExecuteQuery(authJson, query, parametersJson, commandTimeoutSeconds), ChunkedTransfer.DefaultChunkSize));
     public string OracleStartTnsScan(string extraSearchPath) => Wrap("OracleStartTnsScan", () => _oracleBridge.StartTnsScan(extraSearchPath));
     /// <summary>
     /// An empty payload is returned unchanged instead of being passed to ReturnChunked, so the page
     /// can still tell an empty result apart.
     /// </summary>
-    public string OracleGetTnsScanResult(string token) => Wrap("OracleGetTnsScanResult", () => { var payload = _oracleBridge.GetTnsScanResult(token); return payload.Length == 0 ? payload : ChunkedTransfer.ReturnChunked(payload, 10485760); });
+    public string OracleGetTnsScanResult(string token) => Wrap("OracleGetTnsScanResult", () => { var payload = _oracleBridge.GetTnsScanResult(token); return payload.Length == 0 ? payload : ChunkedTransfer.ReturnChunked(payload, ChunkedTransfer.DefaultChunkSize); });
     public void OracleSaveSecret(string key, string password) => WrapVoid("OracleSaveSecret", () => _oracleBridge.SaveSecret(key, password));
     public string OracleGetSecret(string key) => Wrap("OracleGetSecret", () => _oracleBridge.GetSecret(key));
     public void OracleDeleteSecret(string key) => WrapVoid("OracleDeleteSecret", () => _oracleBridge.DeleteSecret(key));
