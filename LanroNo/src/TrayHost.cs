@@ -97,12 +97,10 @@ public sealed class TrayHost : IAgentHostUi, IDisposable
             // Agents that have reported no status through ShowStatus or NeedsHuman show as idle.
             var status = _statusByAgentKey.TryGetValue(entry.Key, out var s) ? s : "idle";
             var item = EntryMenu(entry, status);
-            // The handlers below capture this local copy of the entry and call back into the
-            // scheduler when clicked.
-            var captured = entry;
-            item.DropDownItems.Add("Run now", null, (_, _) => _scheduler?.RunNow(captured));
+            // The handlers below capture the entry and call back into the scheduler when clicked.
+            item.DropDownItems.Add("Run now", null, (_, _) => _scheduler?.RunNow(entry));
             item.DropDownItems.Add("Turn off schedule", null,
-                (_, _) => SetOn(captured, false));
+                (_, _) => SetOn(entry, false));
             _menu.Items.Add(item);
         }
 
@@ -116,9 +114,8 @@ public sealed class TrayHost : IAgentHostUi, IDisposable
             foreach (var entry in off)
             {
                 var item = EntryMenu(entry, "off");
-                var captured = entry;
                 item.DropDownItems.Add("Turn on schedule", null,
-                    (_, _) => SetOn(captured, true));
+                    (_, _) => SetOn(entry, true));
                 _menu.Items.Add(item);
             }
         }

@@ -290,8 +290,7 @@ public class HttpBridge
         var span = value.AsSpan();
         for (int i = 0; i < span.Length; i++)
         {
-            var c = span[i];
-            AppendEscapedChar(sb, c);
+            AppendEscapedChar(sb, span[i]);
         }
     }
 

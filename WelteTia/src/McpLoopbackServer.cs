@@ -120,9 +120,8 @@ internal sealed class McpLoopbackServer
                   ",\"message\":\"Telvirel is still working on this tool.\"}}\n\n"
                 : ": still working\n\n").ConfigureAwait(false);
         }
-        string id = call.Id;
         string outcome = await result.ConfigureAwait(false);
-        await Emit("event: message\ndata: " + RpcResult(id, outcome) + "\n\n").ConfigureAwait(false);
+        await Emit("event: message\ndata: " + RpcResult(call.Id, outcome) + "\n\n").ConfigureAwait(false);
     }
 
     private (int status, string? body, PendingCall? call) Handle(LoopbackHttpRequest req)

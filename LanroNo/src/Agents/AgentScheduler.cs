@@ -349,8 +349,7 @@ public sealed class AgentScheduler : IStandingAgentsControl
     {
         if (expression == null)
             return double.PositiveInfinity;
-        var base0 = DateTime.UtcNow;
-        var first = expression.GetNextOccurrence(base0, TimeZoneInfo.Local, inclusive: false);
+        var first = expression.GetNextOccurrence(DateTime.UtcNow, TimeZoneInfo.Local, inclusive: false);
         DateTime? second = first == null ? null : expression.GetNextOccurrence(first.Value, TimeZoneInfo.Local, inclusive: false);
         if (first == null || second == null)
             return double.PositiveInfinity;
