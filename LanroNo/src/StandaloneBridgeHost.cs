@@ -39,7 +39,7 @@ public class StandaloneBridgeHost : BridgeHostCore, IDisposable
     protected override string HostKind => "standalone";
 
     /// <summary>
-    /// Static so MainWindow can wire it before or after the bridge exists. While it is null, every
+    /// Static so App can wire it before or after the bridge exists. While it is null, every
     /// standing-agent call quietly does nothing or returns an empty or false default.
     /// </summary>
     public static LanroNo.Agents.IStandingAgentsControl? StandingAgentsControl { get; set; }
@@ -239,7 +239,7 @@ public class StandaloneBridgeHost : BridgeHostCore, IDisposable
 
     // ---------- Updates: apply through the running host ----------
 
-    /// <summary>Set by MainWindow when this build has updates enabled.</summary>
+    /// <summary>Set by App when this build has updates enabled.</summary>
     public static Func<Task<string?>>? InstallUpdate { get; set; }
 
     /// <summary>
