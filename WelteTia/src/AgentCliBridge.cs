@@ -234,8 +234,8 @@ public sealed class AgentCliBridge
         {
             var transcript = Path.Combine(dir, id + ".jsonl");
             if (File.Exists(transcript)) { File.Delete(transcript); removed++; }
-            var siblings = Path.Combine(dir, id);
-            if (Directory.Exists(siblings)) { Directory.Delete(siblings, recursive: true); removed++; }
+            var sessionFolder = Path.Combine(dir, id);
+            if (Directory.Exists(sessionFolder)) { Directory.Delete(sessionFolder, recursive: true); removed++; }
         }
         return JsonSerializer.Serialize(new { removed });
     }

@@ -815,7 +815,7 @@ public sealed class AgentScheduler : IStandingAgentsControl
     /// </summary>
     internal (int Status, string? Error, InboundRequest? Accepted) SubmitRequest(string agentId, string project, string body, string contentType)
     {
-        var byOwnFormat = _entries
+        var matching = _entries
             .Where(e => !e.IsPipeline &&
                         e.AgentId == agentId &&
                         (string.IsNullOrEmpty(project) ||
@@ -823,10 +823,10 @@ public sealed class AgentScheduler : IStandingAgentsControl
             .ToList();
         // A 404 is explained in two ways: either no such agent exists, or it exists but has no
         // request trigger.
-        var candidates = byOwnFormat.Where(e => e.RequestTrigger != null).ToList();
+        var candidates = matching.Where(e => e.RequestTrigger != null).ToList();
         if (candidates.Count == 0)
         {
-            var reason = byOwnFormat.Count == 0
+            var reason = matching.Count == 0
                 ? $"No deployed standing agent '{agentId}'{(string.IsNullOrEmpty(project) ? "" : " in " + project)}. GET /agents lists the ones that take requests."
                 : $"The standing agent '{agentId}' does not take requests: give it the \"When a program on this computer sends a request\" wake-up and redeploy.";
             return (404, reason, null);
